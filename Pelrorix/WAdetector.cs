@@ -96,10 +96,10 @@ namespace Pelrorix
 					{
 						for (int x = 0; x < ow; x++)
 						{
-							double r = R[(y * step + oy) * nx + x * step + ox].Magnitude;
-							if (t == 0 || r / Ht.Magnitude > rfBest[y, x, i])
+							double r = R[(y * step + oy) * nx + x * step + ox].Magnitude, dRatio = r / Ht.Magnitude;
+							if (t == 0 || dRatio > rfBest[y, x, i])
 							{
-								rfBest[y, x, i] = r / Ht.Magnitude;
+								rfBest[y, x, i] = dRatio;
 								b1[y, x, i] = r;
 								b3[y, x, i] = ft;
 							}
