@@ -17,7 +17,7 @@ namespace WA
             string workingDir = "c:/c#/optic_flow_test_data/soccer/";
             int maxNumberOfFrames = 100;
             string[] FileNames = new string[maxNumberOfFrames];
-            int QP2_ComputeQuantizedMotion = Convert.ToInt32(args[2]);
+            int QP = Convert.ToInt32(args[2]);
             string motionFile = args[3];
 
             int NumberOfFiles = Convert.ToInt32(args[0]);// total number of frames that will be used for motion estimationstarts from 0 ends up with NumberOfFiles-1
@@ -32,7 +32,7 @@ namespace WA
             // compute optical flow
             Pelrorix.WAdetector adetect = new Pelrorix.WAdetector();
             // compute motion and store rally in the matrix motion vectors x and y arrtransformed
-            float[][,,] MotionVectorsXandY = adetect.WAComputeOpticalFlow(FileNames, args[1], QP2_ComputeQuantizedMotion, motionFile);
+            float[][,,] MotionVectorsXandY = adetect.WAComputeOpticalFlow(FileNames, args[1], QP, motionFile);
              
             //initalize smooth motion vectors
             float[][,,] smoothedMotionVectorsXandY = new float[MotionVectorsXandY.Length][,,];
