@@ -49,8 +49,8 @@ namespace WA
                     {
                     for (int k = 0; k < MotionVectorsXandY[ii].GetLength(1); k++)
                         {
-                           smoothedMotionVectorsXandY[ii][j, k, 0] = (MotionVectorsXandY[ii][j, k, 0]);
-                           smoothedMotionVectorsXandY[ii][j, k, 1] = (MotionVectorsXandY[ii][j, k, 1]);
+                           smoothedMotionVectorsXandY[ii][j, k, 0] = MotionVectorsXandY[ii][j, k, 0];
+                           smoothedMotionVectorsXandY[ii][j, k, 1] = MotionVectorsXandY[ii][j, k, 1];
                         }
                      }
 
